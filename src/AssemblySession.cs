@@ -432,8 +432,8 @@ public sealed class AssemblySession : IDisposable
             var id = new StringBuilder(asm.Name?.String ?? "?");
             id.Append(", Version=").Append(asm.Version);
             id.Append(", Culture=").Append(string.IsNullOrEmpty(asm.Culture?.String) ? "neutral" : asm.Culture!.String);
-            var key = asm.PublicKey?.Data;
-            // Shows the full public key in hex when one is present, otherwise "null".
+            var key = asm.PublicKeyToken?.Data;
+            // Shows the 8-byte public key token in hex when there is one, otherwise "null".
             id.Append(", PublicKeyToken=").Append(key is not null && key.Length > 0
                 ? Convert.ToHexString(key).ToLowerInvariant() : "null");
             builder.AppendLine("// " + id);
