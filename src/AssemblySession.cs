@@ -744,7 +744,7 @@ public sealed class AssemblySession : IDisposable
         output.AppendLine($"节数          : {headers.SectionHeaders.Length}");
         // The stamp is shown as seconds since the Unix epoch in local time. For example,
         // 0x00000000 prints as the epoch itself.
-        var ts = (int)headers.CoffHeader.TimeDateStamp;
+        var ts = (uint)headers.CoffHeader.TimeDateStamp;
         output.AppendLine($"时间戳        : 0x{ts:X8} ({DateTimeOffset.FromUnixTimeSeconds(ts).ToLocalTime():yyyy-MM-dd HH:mm:ss})");
         output.AppendLine($"特性          : {headers.CoffHeader.Characteristics}");
 

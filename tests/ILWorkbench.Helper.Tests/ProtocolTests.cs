@@ -60,6 +60,21 @@ public class ProtocolTests
     }
 
     [Fact]
+    public void PeReportAndFileHeaderItemAgreeOnALateTimeStamp()
+    {
+        var path = FreshSample();
+        var bytes = File.ReadAllBytes(path);
+        BitConverter.GetBytes(0xFCBFE82Eu).CopyTo(bytes, BitConverter.ToInt32(bytes, 0x3C) + 8);
+        File.WriteAllBytes(path, bytes);
+        using var helper = new HelperClient();
+        helper.Data(new { cmd = "open", path });
+        string Stamp(string text) => System.Text.RegularExpressions.Regex.Match(text, @"时间戳\s*: 0xFCBFE82E \((\S+)").Groups[1].Value;
+        var item = Stamp(helper.Text(new { cmd = "metadata", group = "pe", index = 1 }));
+        Assert.StartsWith("2104-05-", item);
+        Assert.Equal(item, Stamp(helper.Text(new { cmd = "metadata", group = "pe" })));
+    }
+
+    [Fact]
     public void AssemblyInfoNamesThePublicKeyToken()
     {
         using var helper = new HelperClient();
