@@ -124,7 +124,16 @@ public static class IlEditing
         // The description is taken before removal because the instruction's offset is recalculated
         // afterwards.
         var described = Describe(ins);
-        method.Body.Instructions.Remove(ins);
+        var index = method.Body.Instructions.IndexOf(ins);
+        // Jumps, switch cases and handler bounds that targeted the removed instruction move on to
+        // the one after it: Swap redirects them while that instruction briefly stands twice, and
+        // the first of the two is then dropped. The last instruction has none after it.
+        if (index + 1 < method.Body.Instructions.Count)
+        {
+            Swap(method, ins, method.Body.Instructions[index + 1]);
+        }
+
+        method.Body.Instructions.RemoveAt(index);
         session.MarkDirty();
         method.Body.UpdateInstructionOffsets();
         return "removed " + described;
@@ -134,14 +143,30 @@ public static class IlEditing
     {
         var index = method.Body.Instructions.IndexOf(old);
         method.Body.Instructions[index] = replacement;
-        // Only branch operands are redirected; switch operands hold arrays of instructions and are
-        // not matched by this reference check.
+        // Branch operands, switch tables and exception handler bounds that named the old
+        // instruction are all redirected to the replacement.
         foreach (var instruction in method.Body.Instructions)
         {
             if (ReferenceEquals(instruction.Operand, old))
             {
                 instruction.Operand = replacement;
             }
+            else if (instruction.Operand is Instruction[] targets)
+            {
+                for (var i = 0; i < targets.Length; i++)
+                {
+                    if (ReferenceEquals(targets[i], old)) targets[i] = replacement;
+                }
+            }
+        }
+
+        foreach (var handler in method.Body.ExceptionHandlers)
+        {
+            if (handler.TryStart == old) handler.TryStart = replacement;
+            if (handler.TryEnd == old) handler.TryEnd = replacement;
+            if (handler.FilterStart == old) handler.FilterStart = replacement;
+            if (handler.HandlerStart == old) handler.HandlerStart = replacement;
+            if (handler.HandlerEnd == old) handler.HandlerEnd = replacement;
         }
     }
 

@@ -129,12 +129,12 @@ internal static class Program
             // Cancel is answered here on the reading thread, never queued, so it is not stuck
             // behind the long-running request it is meant to stop. Its reply can therefore
             // overtake earlier responses.
-            if (request["cmd"]?.GetValue<string>() == "cancel")
+            if (request["cmd"] is JsonValue cmd && cmd.TryGetValue(out string? name) && name == "cancel")
             {
                 // Cancelling with nothing running, or with no session open, still reports
                 // cancelled=true; the flag only acknowledges the request.
                 _session?.CancelCurrentWork();
-                Write(output, new JsonObject { ["id"] = request["id"]?.GetValue<long>() ?? 0, ["ok"] = true, ["data"] = new JsonObject { ["cancelled"] = true } });
+                Write(output, new JsonObject { ["id"] = TryNumber(request["id"], out var cancelId) ? cancelId : 0, ["ok"] = true, ["data"] = new JsonObject { ["cancelled"] = true } });
                 continue;
             }
 
@@ -161,9 +161,9 @@ internal static class Program
 
     private static JsonObject Handle(JsonObject request)
     {
-        // A missing id becomes 0, so the caller cannot tell such replies apart from parse-error
-        // replies.
-        var id = request["id"]?.GetValue<long>() ?? 0;
+        // A missing id, or one that is not a whole number, becomes 0, so the caller cannot tell such
+        // replies apart from parse-error replies.
+        var id = TryNumber(request["id"], out var requestId) ? requestId : 0;
         try
         {
             var cmd = request["cmd"]?.GetValue<string>() ?? throw new InvalidOperationException("missing cmd");
@@ -435,6 +435,8 @@ internal static class Program
         Console.WriteLine("4) " + StructureEditing.AddMethod(session, addedToken, "Ping", "System.String", Array.Empty<string>(), isStatic: true, isPublic: true, "constant", "tool-added-type"));
 
         var render = FindNode(session.BuildTree(), "method", "Render") ?? throw new InvalidOperationException("示例方法 SampleLib.Banner.Render 不存在");
+        // The removed method is no untouched member, so its token is left out of the check below.
+        before.Remove(render["token"]!.GetValue<string>());
         Console.WriteLine("5) " + StructureEditing.RemoveMember(session, ParseToken(render["token"]!.GetValue<string>())));
 
         // Add-and-remove a second type so removal of a whole type is exercised too, and the token check below proves

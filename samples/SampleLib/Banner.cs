@@ -18,4 +18,22 @@ public class Banner
             return "many";
         return "few";
     }
+
+    public static string Spell(string number)
+    {
+        try
+        {
+            switch (int.Parse(number))
+            {
+                case 0: return "zero";
+                case 1: return "one";
+                case 2: return "two";
+            }
+        }
+        catch (System.FormatException)
+        {
+            return "none";
+        }
+        return "many";
+    }
 }

@@ -146,6 +146,19 @@ public class ProtocolTests
         helper.Data(new { cmd = "removeInstruction", token, offset = OffsetOf("neg") });
         Assert.DoesNotContain("neg", Il());
         Assert.Contains("int num = 7;", Decompiled());
+
+        // Switch cases, handler bounds and jumps follow a replaced or removed instruction; edits go
+        // from the end so that the offsets read first stay valid.
+        var spell = TokenOf(helper.Data(new { cmd = "tree" }), "method", "Spell");
+        var listed = helper.Data(new { cmd = "il", token = spell })["instructions"]!.AsArray();
+        int Nth(string opcode, int n) => listed.Where(instruction => instruction!["opcode"]!.GetValue<string>() == opcode).ElementAt(n)!["offset"]!.GetValue<int>();
+        helper.Data(new { cmd = "replaceInstruction", token = spell, offset = Nth("pop", 0), opcode = "pop" });
+        helper.Data(new { cmd = "removeInstruction", token = spell, offset = Nth("nop", 2) });
+        helper.Data(new { cmd = "replaceInstruction", token = spell, offset = Nth("ldstr", 0), opcode = "ldstr", operand = "nil" });
+        helper.Data(new { cmd = "removeInstruction", token = spell, offset = Nth("nop", 1) });
+        var spelled = helper.Text(new { cmd = "decompile", token = spell });
+        Assert.Contains("case 0:\n\t\t\treturn \"nil\";", spelled);
+        Assert.Contains("catch (FormatException)", spelled);
     }
 
     [Fact]
@@ -234,6 +247,9 @@ public class ProtocolTests
         Assert.Equal(0, reply["id"]!.GetValue<int>());
         Assert.StartsWith("bad request", reply["error"]!.GetValue<string>());
         Assert.Equal("unknown cmd: nothing", helper.Error(new { id = 3, cmd = "nothing" }));
+        Assert.Equal(0, helper.Call(new { id = "x", cmd = "ping" })["id"]!.GetValue<int>());
+        Assert.Equal(0, helper.Call(new { id = 1.5, cmd = "cancel" })["id"]!.GetValue<int>());
+        helper.Error(new { id = 4, cmd = 5 });
     }
 
     [Fact]
