@@ -85,8 +85,7 @@ internal static class Program
         using var stream = client.GetStream();
         using var reader = new StreamReader(stream, new UTF8Encoding(false));
         // AutoFlush keeps each response from sitting in the buffer on the socket.
-        var writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
-        using var output = writer;
+        using var output = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
         return Serve(reader, output);
     }
 
@@ -192,10 +191,10 @@ internal static class Program
         "metadata" => Session().MetadataReport(Str(req, "group"), OptionalInt(req, "index")),
         "decompile" => OptionalInt(req, "ref") is { } referenced
             ? Session().DecompileReferenced(referenced, Token(req))
-            : (JsonNode)Session().DecompileNode(Token(req, "token")),
+            : Session().DecompileNode(Token(req, "token")),
         "il" => OptionalInt(req, "ref") is { } referencedIl
             ? Session().GetIlReferenced(referencedIl, Token(req))
-            : (JsonNode)Session().GetIl(Token(req, "token")),
+            : Session().GetIl(Token(req, "token")),
         "setConstant" => Text(IlEditing.SetConstant(Session(), Token(req), Int(req, "offset"), Element(req, "value"))),
         "replaceInstruction" => Text(IlEditing.ReplaceInstruction(Session(), Token(req), Int(req, "offset"), Str(req, "opcode"), Element(req, "operand"))),
         "insertInstruction" => Text(IlEditing.InsertInstruction(Session(), Token(req), Int(req, "beforeOffset"), Str(req, "opcode"), Element(req, "operand"))),
@@ -300,8 +299,7 @@ internal static class Program
     /// </summary>
     private static JsonObject Structure(string message)
     {
-        var session = Session();
-        return new() { ["text"] = message, ["tree"] = session.BuildTree() };
+        return new() { ["text"] = message, ["tree"] = Session().BuildTree() };
     }
 
     private static JsonNode? Prop(JsonObject req, string name) => req.TryGetPropertyValue(name, out var node) ? node : null;
@@ -423,8 +421,8 @@ internal static class Program
         // count members whose token changed.
         var before = TokenMap(session.BuildTree());
 
-        var namespaceNode = FindNode(session.BuildTree(), "type", "Banner") ?? throw new InvalidOperationException("示例类型 SampleLib.Banner 不存在");
-        var token = ParseToken(namespaceNode["token"]!.GetValue<string>());
+        var bannerNode = FindNode(session.BuildTree(), "type", "Banner") ?? throw new InvalidOperationException("示例类型 SampleLib.Banner 不存在");
+        var token = ParseToken(bannerNode["token"]!.GetValue<string>());
 
         Console.WriteLine("1) " + StructureEditing.AddField(session, token, "Version", "System.Int32", isStatic: true, isPublic: true));
         Console.WriteLine("2) " + StructureEditing.AddMethod(session, token, "Sum", "System.Int32", new[] { "System.Int32", "System.Int32" }, isStatic: true, isPublic: true, "constant", "42"));
@@ -444,7 +442,7 @@ internal static class Program
         Console.WriteLine("6) " + StructureEditing.AddType(session, "SampleLib", "Throwaway", "class", null, isPublic: false));
         // Throwaway is found by name right after step 6, so the null-forgiving operator depends on
         // AddType having added it to the tree.
-        var throwaway = FindNode(session.BuildTree(), "type", "Throwaway")!.AsObject();
+        var throwaway = FindNode(session.BuildTree(), "type", "Throwaway")!;
         Console.WriteLine("7) " + StructureEditing.RemoveType(session, ParseToken(throwaway["token"]!.GetValue<string>())));
 
         var saved = session.Save(outPath);
@@ -459,7 +457,7 @@ internal static class Program
             Console.WriteLine($"   {pair.Key} {pair.Value} -> {(after.TryGetValue(pair.Key, out var now) ? now : "<缺失>")}");
 
         Console.WriteLine("10) 保存后的 Banner 子树：");
-        foreach (var child in FindNode(session.BuildTree(), "type", "Banner")!.AsObject()["children"]!.AsArray())
+        foreach (var child in FindNode(session.BuildTree(), "type", "Banner")!["children"]!.AsArray())
             Console.WriteLine($"    {child!["kind"]!.GetValue<string>(),-8} {child["name"]!.GetValue<string>(),-12} {child["detail"]?.GetValue<string>()}");
     }
 
@@ -521,14 +519,14 @@ internal static class Program
     {
         using var session = new AssemblySession(path);
         var tree = session.BuildTree();
-        var mainToken = ParseToken((FindMethod(tree, "Secret") ?? throw new InvalidOperationException("patch demo target method not found"))["token"]!.GetValue<string>());
-        var il = session.GetIl(mainToken);
+        var targetToken = ParseToken((FindMethod(tree, "Secret") ?? throw new InvalidOperationException("patch demo target method not found"))["token"]!.GetValue<string>());
+        var il = session.GetIl(targetToken);
         // Assumes the target method has at least one instruction; an empty body would make the
         // index throw.
         var firstOffset = il["instructions"]!.AsArray()[0]!["offset"]!.GetValue<int>();
 
         // Set the first instruction's constant so the patched output is easy to spot.
-        var result = IlEditing.SetConstant(session, mainToken, firstOffset, JsonDocument.Parse("\"patched-by-ilworkbench\"").RootElement);
+        var result = IlEditing.SetConstant(session, targetToken, firstOffset, JsonDocument.Parse("\"patched-by-ilworkbench\"").RootElement);
         Console.WriteLine("edit -> " + result);
         Console.WriteLine("saved -> " + session.Save(outPath));
     }
