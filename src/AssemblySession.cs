@@ -125,7 +125,7 @@ public sealed class AssemblySession : IDisposable
         foreach (var child in TypeGroupNodes(_module, null))
             moduleChildren.Add(child);
 
-        var module = new JsonObject
+        return new JsonObject
         {
             ["kind"] = "module",
             ["name"] = Path.GetFileName(SourcePath),
@@ -133,7 +133,6 @@ public sealed class AssemblySession : IDisposable
             ["token"] = null,
             ["children"] = moduleChildren,
         };
-        return module;
     }
 
     private static JsonObject MetadataGroupNode(string group, int? count) => new()
@@ -253,7 +252,7 @@ public sealed class AssemblySession : IDisposable
         return arr;
     }
 
-    private sealed record PeItem(string NameKey, string Detail, int? NameIndex = null, string NameSuffix = null);
+    private sealed record PeItem(string NameKey, string Detail, int? NameIndex = null, string? NameSuffix = null);
 
     private List<PeItem> PeItems()
     {
@@ -748,17 +747,17 @@ public sealed class AssemblySession : IDisposable
         output.AppendLine($"时间戳        : 0x{ts:X8} ({DateTimeOffset.FromUnixTimeSeconds(ts).ToLocalTime():yyyy-MM-dd HH:mm:ss})");
         output.AppendLine($"特性          : {headers.CoffHeader.Characteristics}");
 
-        var pe64 = headers.PEHeader;
-        if (pe64 is not null)
+        var peHeader = headers.PEHeader;
+        if (peHeader is not null)
         {
             output.AppendLine();
             output.AppendLine("== 可选头 ==");
-            output.AppendLine($"格式          : {pe64.Magic}");
-            output.AppendLine($"链接器版本    : {pe64.MajorLinkerVersion}.{pe64.MinorLinkerVersion}");
-            output.AppendLine($"入口点        : 0x{pe64.AddressOfEntryPoint:X8}");
-            output.AppendLine($"映像基址      : 0x{pe64.ImageBase:X8}");
-            output.AppendLine($"映像大小      : {pe64.SizeOfImage:N0} 字节");
-            output.AppendLine($"子系统        : {pe64.Subsystem} {pe64.MajorSubsystemVersion}.{pe64.MinorSubsystemVersion}");
+            output.AppendLine($"格式          : {peHeader.Magic}");
+            output.AppendLine($"链接器版本    : {peHeader.MajorLinkerVersion}.{peHeader.MinorLinkerVersion}");
+            output.AppendLine($"入口点        : 0x{peHeader.AddressOfEntryPoint:X8}");
+            output.AppendLine($"映像基址      : 0x{peHeader.ImageBase:X8}");
+            output.AppendLine($"映像大小      : {peHeader.SizeOfImage:N0} 字节");
+            output.AppendLine($"子系统        : {peHeader.Subsystem} {peHeader.MajorSubsystemVersion}.{peHeader.MinorSubsystemVersion}");
         }
 
         var cor20 = headers.CorHeader;
@@ -1136,7 +1135,7 @@ public sealed class AssemblySession : IDisposable
         finally { _decompiler.CancellationToken = CancellationToken.None; }
     }
 
-    private TypeDef FindDeclaringType(uint token)
+    private TypeDef? FindDeclaringType(uint token)
     {
         if (_types.TryGetValue(token, out var type)) return type;
         if (_members.TryGetValue(token, out var member)) return member.DeclaringType;
@@ -1156,7 +1155,7 @@ public sealed class AssemblySession : IDisposable
     /// A non-null note marks the IL as read-only, so "editable" is true only for main-module
     /// methods. A method with no body returns an empty instruction list rather than throwing.
     /// </summary>
-    private static JsonObject IlPayload(MethodDef method, string note)
+    private static JsonObject IlPayload(MethodDef method, string? note)
     {
         var body = method.Body;
         if (body is null) return new JsonObject
@@ -1277,8 +1276,8 @@ public sealed class AssemblySession : IDisposable
     private sealed class ReferencedModule
     {
         public string Path { get; init; } = string.Empty;
-        public ModuleDefMD Module { get; init; }
-        public CSharpDecompiler Decompiler { get; init; }
+        public required ModuleDefMD Module { get; init; }
+        public required CSharpDecompiler Decompiler { get; init; }
         public Dictionary<uint, MethodDef> Methods { get; init; } = new();
     }
 
