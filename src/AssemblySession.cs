@@ -963,7 +963,7 @@ public sealed class AssemblySession : IDisposable
         ["synthetic"] = synthetic,
     };
 
-    private static string Token(uint raw) => "0x" + raw.ToString("X8");
+    internal static string Token(uint raw) => "0x" + raw.ToString("X8");
 
     private static string TypeDetail(TypeDef t)
     {

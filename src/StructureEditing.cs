@@ -51,7 +51,7 @@ public static class StructureEditing
 
     public static string RemoveMember(AssemblySession session, uint token)
     {
-        var member = session.FindMember(token) ?? throw new InvalidOperationException("no member with token " + Token(token));
+        var member = session.FindMember(token) ?? throw new InvalidOperationException("no member with token " + AssemblySession.Token(token));
         var description = member.FullName;
         var type = member.DeclaringType;
         switch (member)
@@ -89,7 +89,7 @@ public static class StructureEditing
     {
         session.Module.UpdateRowId(definition);
         session.StructureChanged();
-        return $"added {kind} {definition.FullName} {Token(definition.MDToken.Raw)}";
+        return $"added {kind} {definition.FullName} {AssemblySession.Token(definition.MDToken.Raw)}";
     }
 
     private static CilBody CreateBody(TypeSig returnType, string bodyKind, string? constant)
@@ -136,6 +136,4 @@ public static class StructureEditing
             ?? module.GetTypes().FirstOrDefault(type => type.FullName == name)?.ToTypeSig()
             ?? throw new InvalidOperationException("cannot resolve type: " + name);
     }
-
-    private static string Token(uint raw) => "0x" + raw.ToString("X8");
 }
